@@ -17,7 +17,7 @@ using SolidWorksTools;
 using SolidWorksTools.File;
 
 
-using AlnoNorPluginUtils;
+using RenteNo;
 
 
 namespace MileTia
@@ -157,7 +157,7 @@ namespace MileTia
         /// </summary>
         public SwAddin()
         {
-            CAlnoNorPluginUtils.getInstance().SetRegistryKeyLocation(@"Software\AlnoNor\AlnoNor DWF From SolidWorks 2019",
+            CRenteNo.getInstance().SetRegistryKeyLocation(@"Software\AlnoNor\AlnoNor DWF From SolidWorks 2019",
             "ExeFileName"
             );
 
@@ -359,7 +359,7 @@ namespace MileTia
         public string GetTempDir(string baseName, string fileExt)
         {
 
-            return CAlnoNorPluginUtils.getInstance().GetValidTempFileName(baseName, fileExt);
+            return CRenteNo.getInstance().GetValidTempFileName(baseName, fileExt);
         }
 
         public void ExportDWF()
@@ -398,7 +398,7 @@ namespace MileTia
                 // Copy writes the temp file without changing the open document's path, Silent
                 // suppresses dialogs, and AvoidRebuildOnSave skips the rebuild.
                 swModel.SaveAs3(longFileName, 0, (int)(swSaveAsOptions_e.swSaveAsOptions_Silent | swSaveAsOptions_e.swSaveAsOptions_Copy | swSaveAsOptions_e.swSaveAsOptions_AvoidRebuildOnSave));
-                CAlnoNorPluginUtils.getInstance().CallExportFile(longFileName);
+                CRenteNo.getInstance().CallExportFile(longFileName);
 
             }
             else
@@ -412,12 +412,12 @@ namespace MileTia
 
         public void RegisterPlugin()
         {
-            CAlnoNorPluginUtils.getInstance().CallRegister();
+            CRenteNo.getInstance().CallRegister();
         }
 
         public void AboutPlugin()
         {
-              CAlnoNorPluginUtils.getInstance().CallAbout();
+              CRenteNo.getInstance().CallAbout();
         }
 
         #endregion

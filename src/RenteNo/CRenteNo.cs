@@ -376,7 +376,7 @@ namespace RenteNo
       /// baseName that already has a dot is kept and fileExt is ignored, so "AlnoNorSldWrks" with
       /// "sldprt" becomes "AlnoNorSldWrks.sldprt".
       /// </summary>
-      public string GetValidTempFileName(string baseName = "AlnoNorDWFFile" , string fileExt = ".dwf")
+      public string GetValidTempFileName(string baseName = "AlnoNorDWFFile" , string fileExt = "dwf")
       {
           if (baseName.Contains(".") == false)
           {
