@@ -314,7 +314,7 @@ namespace SolidWorksHost
     }
 
     /// <summary>
-    /// The open model: its type comes from the file's extension.
+    /// The open model: its type comes from the file's extension, and a save writes a copy of it.
     /// </summary>
     public class ModelDoc : IModelDoc2
     {
@@ -339,10 +339,6 @@ namespace SolidWorksHost
         public int SaveAs3(string NewName, int SaveAsVersion, int Options)
         {
             File.Copy(PathName, NewName, true);
-            if ((Options & (int)swSaveAsOptions_e.swSaveAsOptions_Copy) == 0)
-            {
-                PathName = NewName;
-            }
             return 0;
         }
     }
