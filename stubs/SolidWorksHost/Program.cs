@@ -52,7 +52,7 @@ namespace SolidWorksHost
             Type function = register ? typeof(ComRegisterFunctionAttribute) : typeof(ComUnregisterFunctionAttribute);
             foreach (Type t in assembly.GetExportedTypes().Where(t => typeof(ISwAddin).IsAssignableFrom(t)))
             {
-                string clsid = "CLSID\\{" + t.GUID.ToString().ToUpper() + "}";
+                string clsid = "CLSID\\{" + t.GUID + "}";
                 if (register)
                 {
                     using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(clsid + "\\InprocServer32"))
@@ -104,7 +104,7 @@ namespace SolidWorksHost
                         continue;
                     }
                     using (RegistryKey addin = addins.OpenSubKey(clsid))
-                    using (RegistryKey server = Registry.ClassesRoot.OpenSubKey("CLSID\\" + clsid.ToUpper() + "\\InprocServer32"))
+                    using (RegistryKey server = Registry.ClassesRoot.OpenSubKey("CLSID\\" + clsid + "\\InprocServer32"))
                     {
                         Console.WriteLine("add-in " + addin.GetValue("Title") + ": " + addin.GetValue("Description"));
                         Type type = Assembly.LoadFrom((string)server.GetValue("CodeBase")).GetType((string)server.GetValue("Class"));
