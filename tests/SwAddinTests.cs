@@ -69,7 +69,7 @@ namespace MileTia.Tests
         }
 
         [Fact]
-        public void ExportToDwfSavesACopyOfThePartAndStartsTheConverterOnIt()
+        public void ExportToDwfSavesACopyOfThePartOrDrawingAndStartsTheConverterOnIt()
         {
             File.WriteAllText("/tmp/model.sldprt", "part");
             string copy = Path.GetTempPath() + "AlnoNorSldWrks.sldprt";
@@ -79,6 +79,10 @@ namespace MileTia.Tests
 
             Assert.Equal("-extExport " + copy, Converter.Logged(() => app.RunCommand("Export to DWF")));
             Assert.Equal("part", File.ReadAllText(copy));
+
+            File.WriteAllText("/tmp/model.slddrw", "drawing");
+            app.Open("/tmp/model.slddrw");
+            Assert.Equal("-extExport " + Path.GetTempPath() + "AlnoNorSldWrks.slddrw", Converter.Logged(() => app.RunCommand("Export to DWF")));
         }
 
         [Fact]

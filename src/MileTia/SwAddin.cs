@@ -97,11 +97,13 @@ namespace MileTia
 
                 addinkey.SetValue("Description", SWattr.Description);
                 addinkey.SetValue("Title", SWattr.Title);
+                addinkey.Close();
 
                 keyname = "Software\\SolidWorks\\AddInsStartup\\{" + t.GUID.ToString() + "}";
                 addinkey = hkcu.CreateSubKey(keyname);
                 // LoadAtStartup true is stored as 1 and false as 0.
                 addinkey.SetValue(null, Convert.ToInt32(SWattr.LoadAtStartup), RegistryValueKind.DWord);
+                addinkey.Close();
             }
             catch (NullReferenceException nl)
             {
@@ -370,12 +372,16 @@ namespace MileTia
             if ((partTemplate != null) && partTemplate != "")
             {
                 IModelDoc2 swModel = iSwApp.IActiveDoc2;
+                if (swModel == null)
+                {
+                    return;
+                }
 
                 string fileExtention = "" ;
                 int docType = swModel.GetType();
 
 
-                // Only parts and assemblies set an extension; other types leave it empty.
+                // Each document type that has the export tab sets its own extension.
                 switch (docType)
                 {
                     case (int)swDocumentTypes_e.swDocPART:
@@ -388,6 +394,11 @@ namespace MileTia
                             fileExtention = "sldasm";
                             break;
                         }
+                    case (int)swDocumentTypes_e.swDocDRAWING:
+                        {
+                            fileExtention = "slddrw";
+                            break;
+                        }
                 }
 
 
@@ -397,7 +408,11 @@ namespace MileTia
 
                 // Copy writes the temp file without changing the open document's path, Silent
                 // suppresses dialogs, and AvoidRebuildOnSave skips the rebuild.
-                swModel.SaveAs3(longFileName, 0, (int)(swSaveAsOptions_e.swSaveAsOptions_Silent | swSaveAsOptions_e.swSaveAsOptions_Copy | swSaveAsOptions_e.swSaveAsOptions_AvoidRebuildOnSave));
+                if (swModel.SaveAs3(longFileName, 0, (int)(swSaveAsOptions_e.swSaveAsOptions_Silent | swSaveAsOptions_e.swSaveAsOptions_Copy | swSaveAsOptions_e.swSaveAsOptions_AvoidRebuildOnSave)) != 0)
+                {
+                    MessageBox.Show("The model could not be saved to " + longFileName + " for export.");
+                    return;
+                }
                 CRenteNo.getInstance().CallExportFile(longFileName);
 
             }

@@ -79,6 +79,7 @@ namespace RenteNo
             if (key != null)
             {
                 Object o = key.GetValue(m_registryKeyName);
+                key.Close();
                 if (o != null)
                 {
                     return o.ToString();
@@ -89,6 +90,7 @@ namespace RenteNo
             if (key != null)
             {
                 Object o = key.GetValue(m_registryKeyName);
+                key.Close();
                 if (o != null)
                 {
                     return o.ToString();
@@ -115,7 +117,7 @@ namespace RenteNo
               // Process.Start takes the file name apart from the arguments, so spaces in the
               // executable path need no quoting.
               string executablePath = @exeFileName;
-              Process.Start(executablePath, param);
+              Process.Start(executablePath, param)?.Dispose();
          }
          catch 
          {

@@ -336,9 +336,19 @@ namespace SolidWorksHost
             return 0;
         }
 
+        /// <summary>
+        /// As in SolidWorks, a failed save answers a non-zero error code, not an exception.
+        /// </summary>
         public int SaveAs3(string NewName, int SaveAsVersion, int Options)
         {
-            File.Copy(PathName, NewName, true);
+            try
+            {
+                File.Copy(PathName, NewName, true);
+            }
+            catch (Exception)
+            {
+                return 1;
+            }
             return 0;
         }
     }
