@@ -116,8 +116,7 @@ namespace RenteNo
 
               // Process.Start takes the file name apart from the arguments, so spaces in the
               // executable path need no quoting.
-              string executablePath = @exeFileName;
-              Process.Start(executablePath, param)?.Dispose();
+              Process.Start(exeFileName, param)?.Dispose();
          }
          catch 
          {
