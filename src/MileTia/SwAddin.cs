@@ -356,9 +356,9 @@ namespace MileTia
         #region UI Callbacks
 
         /// <summary>
-        /// Returns a file name, not a directory; the caller prepends the temp path.
+        /// Returns a file name only; the caller prepends the temp path.
         /// </summary>
-        public string GetTempDir(string baseName, string fileExt)
+        public string GetTempFileName(string baseName, string fileExt)
         {
 
             return CRenteNo.getInstance().GetValidTempFileName(baseName, fileExt);
@@ -402,7 +402,7 @@ namespace MileTia
                 }
 
 
-                string sTempFileName = GetTempDir("AlnoNorSldWrks", fileExtention);
+                string sTempFileName = GetTempFileName("AlnoNorSldWrks", fileExtention);
 
                 string longFileName = System.IO.Path.GetTempPath() + sTempFileName;
 
